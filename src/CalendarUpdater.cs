@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO.IsolatedStorage;
-using System.Windows.Resources;
 using System.Diagnostics;
 
 using System.Net.NetworkInformation;
