@@ -50,12 +50,12 @@ namespace Microsoft.Phone.Scheduler {
         protected void NotifyComplete() => _completed.Set();
 
         internal bool Invoke(ScheduledTask task, TimeSpan timeout) {
-            Deployment.Current.Dispatcher.BeginInvoke(() => OnInvoke(task));
+            ThreadPool.QueueUserWorkItem(_ => OnInvoke(task));
             return _completed.Wait(timeout);
         }
     }
 
-    /// <summary>The phone's agent host: runs OnInvoke on the UI thread and waits 25 seconds at most for NotifyComplete.</summary>
+    /// <summary>The phone's agent host: runs OnInvoke on a pool thread and waits 25 seconds at most for NotifyComplete.</summary>
     public static class AgentHost {
         public static bool Run(ScheduledTaskAgent agent) => agent.Invoke(new ScheduledTask(), TimeSpan.FromSeconds(25));
     }

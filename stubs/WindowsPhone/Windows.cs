@@ -24,7 +24,22 @@ namespace System.Windows {
 
     public class RoutedEventArgs : EventArgs { }
 
-    public class UIElement { }
+    public record struct Size(double Width, double Height);
+
+    public record struct Rect(double X, double Y, double Width, double Height);
+
+    /// <summary>Made on the UI thread only, as on the phone; drawn only once it has been given a size.</summary>
+    public class UIElement {
+        public UIElement() {
+            if (SynchronizationContext.Current != Deployment.Current.Dispatcher) throw new UnauthorizedAccessException("Invalid cross-thread access.");
+        }
+
+        internal Size RenderSize { get; private set; }
+
+        public void Measure(Size availableSize) { }
+
+        public void Arrange(Rect finalRect) => RenderSize = new(finalRect.Width, finalRect.Height);
+    }
 
     public class FrameworkElement : UIElement {
         public string Name { get; set; }
@@ -104,9 +119,10 @@ namespace System.Windows.Media.Imaging {
     }
 
     public static class Extensions {
-        /// <summary>Draws the element's TextBlocks stacked and centred, black on white, and writes a JPEG.</summary>
+        /// <summary>Draws the element's TextBlocks stacked and centred, black on white, and writes a JPEG; an element without a size is blank.</summary>
         public static void SaveJpeg(this WriteableBitmap bitmap, Stream targetStream, int targetWidth, int targetHeight, int orientation, int quality) {
-            var texts = ((FrameworkElement)bitmap.Element).Tree().OfType<Controls.TextBlock>().ToList();
+            var element = (FrameworkElement)bitmap.Element;
+            var texts = element.RenderSize.Width > 0 ? element.Tree().OfType<Controls.TextBlock>().ToList() : [];
             using var surface = SKSurface.Create(new SKImageInfo(targetWidth, targetHeight));
             surface.Canvas.Clear(SKColors.White);
             using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
