@@ -63,8 +63,8 @@ namespace DrateNor.HumanCalendar.Scheduler {
 
         /// <summary>
         /// Fetches url into filename in isolated storage. A reply under 1024 bytes, or a failed
-        /// request, is replaced by a drawn date card. callback runs only on the success paths,
-        /// never after a network error.
+        /// request, is replaced by a drawn date card. callback runs once the picture or the card
+        /// has been written.
         /// </summary>
         static void DownloadPicture(string url, string filename, Action callback) {
             WebClient wc = new WebClient();
@@ -98,10 +98,17 @@ namespace DrateNor.HumanCalendar.Scheduler {
                 else {
                     var tb = new DefaultCalendar();
                     tb.Save(filename);
+                    if (callback != null) {
+                        callback();
+                    }
                 }
             };
 
-            wc.OpenReadAsync(new Uri(url, UriKind.Absolute));
+            // Started on the UI thread, so that OpenReadCompleted, which may draw the card, runs
+            // there too.
+            Deployment.Current.Dispatcher.BeginInvoke(delegate {
+                wc.OpenReadAsync(new Uri(url, UriKind.Absolute));
+            });
         }
 
         public static void UpdateCalendar(Action callback) {
@@ -115,8 +122,8 @@ namespace DrateNor.HumanCalendar.Scheduler {
                 var url = "http://api.daypicture.example/3x3/275/" + ((int)TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes) + "/ms.jpg";
                 var fileName = "calendar.jpg";
 
-                // The date is recorded only after the picture has been written, so a failed run
-                // retries on the next invocation.
+                // The date is recorded only after the picture or the card has been written, so a
+                // run whose write fails retries on the next invocation.
                 DownloadPicture(url, fileName, () => {
                     try {
                         if (!IsolatedStorageSettings.ApplicationSettings.Contains(CALENDAR_LAST_UPDATED_DATE)) {

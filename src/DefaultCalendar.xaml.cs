@@ -46,6 +46,9 @@ namespace DrateNor.HumanCalendar.Scheduler
             {
                 using (var fileStream = new IsolatedStorageFileStream(filename, System.IO.FileMode.Create, store))
                 {
+                    // Never shown on screen, so it is laid out here to be drawn at all.
+                    Measure(new Size(275, 275));
+                    Arrange(new Rect(0, 0, 275, 275));
                     WriteableBitmap wbn = new WriteableBitmap(this, null);
                     // Quality 100, orientation 0. The size matches the control's fixed 275x275 in
                     // XAML.

@@ -60,6 +60,7 @@ public class CalendarUpdaterTests {
         using var codec = SKCodec.Create(new MemoryStream(Read(file)));
         Assert.Equal(SKEncodedImageFormat.Jpeg, codec.EncodedFormat);
         Assert.Equal(new SKSizeI(275, 275), codec.Info.Size);
+        Assert.Contains(SKBitmap.Decode(Read(file)).Pixels, pixel => pixel.Red < 128);
     }
 
     static void OnUiThread(Action action) {
@@ -107,24 +108,23 @@ public class CalendarUpdaterTests {
     }
 
     [Fact]
-    public void FailedRequestWritesTheCardAndKeepsTheDate() {
-        Given(DateTime.Today, Yesterday, false);
-        using (var store = IsolatedStorageFile.GetUserStoreForApplication()) store.DeleteFile("calendar.jpg");
+    public void FailedRequestsGiveTheCardAndTheAgentCompletes() {
+        Given(Yesterday, Yesterday, false);
         using var server = new Responder(404, []);
-        var called = false;
 
-        OnUiThread(() => CalendarUpdater.UpdateCalendar(() => called = true));
-        Assert.True(SpinWait.SpinUntil(() => IsolatedStorageFile.GetUserStoreForApplication().FileExists("calendar.jpg"), 10000));
-        OnUiThread(() => { });
+        Assert.True(AgentHost.Run(new CalendarUpdater()));
+        Assert.Equal([TileRequest, CalendarRequest], server.Requests);
+        AssertCard("Shared/ShellContent/tile.jpg");
         AssertCard("calendar.jpg");
-        Assert.False(called);
-        Assert.Equal(Yesterday, Settings["calendar_last_updated_date"]);
     }
 
     [Fact]
     public void CardShowsToday() {
-        var card = new DefaultCalendar();
-        card.Save("card.jpg");
+        DefaultCalendar card = null;
+        OnUiThread(() => {
+            card = new DefaultCalendar();
+            card.Save("card.jpg");
+        });
 
         AssertCard("card.jpg");
         var today = DateTime.Today;
