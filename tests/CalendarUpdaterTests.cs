@@ -60,7 +60,7 @@ public class CalendarUpdaterTests {
         using var codec = SKCodec.Create(new MemoryStream(Read(file)));
         Assert.Equal(SKEncodedImageFormat.Jpeg, codec.EncodedFormat);
         Assert.Equal(new SKSizeI(275, 275), codec.Info.Size);
-        Assert.Contains(SKBitmap.Decode(Read(file)).Pixels, pixel => pixel.Red < 128);
+        Assert.Contains(SKBitmap.Decode(codec).Pixels, pixel => pixel.Red < 128);
     }
 
     static void OnUiThread(Action action) {
