@@ -74,8 +74,7 @@ namespace DrateNor.HumanCalendar.Scheduler {
                     try {
                         // Replies this small are taken as broken images.
                         if (e.Result.Length < 1024) {
-                            var tb = new DefaultCalendar();
-                            tb.Save(filename);
+                            new DefaultCalendar().Save(filename);
                         }
                         else {
                             var buffer = new byte[e.Result.Length];
@@ -96,8 +95,7 @@ namespace DrateNor.HumanCalendar.Scheduler {
                     }
                 }
                 else {
-                    var tb = new DefaultCalendar();
-                    tb.Save(filename);
+                    new DefaultCalendar().Save(filename);
                     if (callback != null) {
                         callback();
                     }

@@ -49,10 +49,9 @@ namespace DrateNor.HumanCalendar.Scheduler
                     // Never shown on screen, so it is laid out here to be drawn at all.
                     Measure(new Size(275, 275));
                     Arrange(new Rect(0, 0, 275, 275));
-                    WriteableBitmap wbn = new WriteableBitmap(this, null);
                     // Quality 100, orientation 0. The size matches the control's fixed 275x275 in
                     // XAML.
-                    wbn.SaveJpeg(fileStream, 275, 275, 0, 100);
+                    new WriteableBitmap(this, null).SaveJpeg(fileStream, 275, 275, 0, 100);
                 }
             }
 
