@@ -165,7 +165,7 @@ namespace DrateNor.HumanCalendar.Scheduler {
 
                         DownloadPicture(url, fileName, () => {
                             try {
-                                var TileData = new StandardTileData {
+                                var tileData = new StandardTileData {
                                     BackgroundImage = new Uri("isostore:/Shared/ShellContent/tile.jpg", UriKind.Absolute),
                                     Count = 0,
                                     Title = "",
@@ -174,7 +174,7 @@ namespace DrateNor.HumanCalendar.Scheduler {
                                     BackBackgroundImage = new Uri("Resources/TileBackBackground.png", UriKind.Relative),
                                 };
 
-                                tile.Update(TileData);
+                                tile.Update(tileData);
 
                                 if (!IsolatedStorageSettings.ApplicationSettings.Contains(TILE_LAST_UPDATED_DATE)) {
                                     IsolatedStorageSettings.ApplicationSettings.Add(TILE_LAST_UPDATED_DATE, DateTime.Today);
